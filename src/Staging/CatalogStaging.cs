@@ -131,6 +131,26 @@ namespace Prinerio.Storefront.Connector.AX2012CU12.Staging
             }
         }
 
+        private void StageProductChunk(IReadOnlyCollection<ProductWrapper> productChunk, ImportContext context)
+        {
+            _profilingItemProducts.Monitor(() => Save(GetProductsWithVariantsStagingDocuments(productChunk, context)));
+            _profilingItemMedia.Monitor(() => Save(GetProductImageStagingDocuments(productChunk, context)
+                .Concat(GetVariationImageStagingDocuments(productChunk, context))));
+        }
+
+        private void StageDeletionChunk(IReadOnlyCollection<ListingIdentity> deletionChunk, ImportContext context)
+        {
+            _profilingItemDeletions.Monitor(() => Save(GetDeletionStagingDocuments(context, deletionChunk)));
+        }
+
+        private void Save(IEnumerable<StagingDocument> documents)
+        {
+            foreach (var document in documents)
+            {
+                _stagingRepository.Save(document);
+            }
+        }
+
         /// <summary>
         /// This is lazy: a document is built only when the caller enumerates the result.
         /// </summary>

@@ -87,14 +87,13 @@ namespace Prinerio.Storefront.Connector.AX2012CU12.Staging
             _profilingItemMedia = mainProfilingItem.CreateSubItem("Media");
             _profilingItemCategories = mainProfilingItem.CreateSubItem("Category");
 
-            IEnumerable<CategoryWrapper> categoriesWrappers;
+            CategoryWrapper[] categoriesWrappers;
 
             try
             {
-                // The call is materialized by whatever GetCategories returns; if it is lazy,
-                // failures during enumeration later are not caught here and never fail the
-                // channel.
-                categoriesWrappers = mainProfilingItem.Monitor(() => { return _customPublisher.GetCategories(context.StoreId); });
+                // GetCategories is lazy, so it is materialized here: a failed read is caught below
+                // before anything is staged.
+                categoriesWrappers = mainProfilingItem.Monitor(() => { return _customPublisher.GetCategories(context.StoreId).ToArray(); });
             }
             catch (Exception ex)
             {
@@ -129,6 +128,16 @@ namespace Prinerio.Storefront.Connector.AX2012CU12.Staging
                     context.CurrentSet);
 
                 _stagingRepository.Save(store);
+            });
+        }
+
+        private void StageCategories(ImportContext context, CategoryWrapper[] categoryWrappers)
+        {
+            _profilingItemCategories.Monitor(() => _stagingRepository.Save(GetCategoriesStagingDocuments(categoryWrappers, context)));
+            _profilingItemMedia.Monitor(() =>
+            {
+                foreach (var document in GetCategoryMediaStagingDocument(categoryWrappers, context))
+                    _stagingRepository.Save(document);
             });
         }
 
