@@ -69,8 +69,9 @@ namespace ChannelDatabaseServer
                 string database = null;
                 try
                 {
-                    while (ReadMessage(stream, out var type, out var message))
+                    while (true)
                     {
+                        var message = ReadMessage(stream, out var type);
                         if (type == PreLoginPacket)
                         {
                             Send(stream, PreLoginAnswer());
@@ -88,49 +89,28 @@ namespace ChannelDatabaseServer
                 }
                 catch (IOException)
                 {
+                    // The client closed the connection.
                 }
             }
         }
 
-        private static bool ReadMessage(Stream stream, out byte type, out byte[] message)
+        /// <summary>
+        /// Joins the packets up to the one marked end of message; a closed connection throws.
+        /// </summary>
+        private static byte[] ReadMessage(Stream stream, out byte type)
         {
             var body = new MemoryStream();
             var header = new byte[8];
-            type = 0;
             do
             {
-                if (!ReadExactly(stream, header))
-                {
-                    message = null;
-                    return false;
-                }
-
-                type = header[0];
+                stream.ReadExactly(header);
                 var payload = new byte[(header[2] << 8 | header[3]) - header.Length];
-                if (!ReadExactly(stream, payload))
-                {
-                    message = null;
-                    return false;
-                }
-
-                body.Write(payload, 0, payload.Length);
+                stream.ReadExactly(payload);
+                body.Write(payload);
             } while ((header[1] & 0x01) == 0);
 
-            message = body.ToArray();
-            return true;
-        }
-
-        private static bool ReadExactly(Stream stream, byte[] buffer)
-        {
-            try
-            {
-                stream.ReadExactly(buffer);
-                return true;
-            }
-            catch (EndOfStreamException)
-            {
-                return false;
-            }
+            type = header[0];
+            return body.ToArray();
         }
 
         private static void Send(Stream stream, byte[] message)

@@ -252,7 +252,7 @@ namespace Microsoft.Dynamics.Commerce.Runtime.DataModel
 
     public class ProductCompositionInformation
     {
-        public ProductVariantInformation VariantInformation { get; set; } = new ProductVariantInformation();
+        public ProductVariantInformation VariantInformation { get; set; }
         public KitDefinition KitDefinition { get; set; }
     }
 

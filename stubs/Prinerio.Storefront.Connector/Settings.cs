@@ -1,7 +1,6 @@
 // Stand-in for the connector framework's settings, with the host's channel settings read from appSettings.
 using System;
 using System.Configuration;
-using Prinerio.Storefront.Connector.Common.Settings;
 
 namespace Prinerio.Storefront.Connector.Settings
 {
@@ -19,7 +18,7 @@ namespace Prinerio.Storefront.Connector.Settings
     {
     }
 
-    public class StorefrontConfigurationSection : ConfigurationSection, IStorefrontConfiguration, IStorefrontCommonConfiguration
+    public class StorefrontConfigurationSection : ConfigurationSection, IStorefrontConfiguration
     {
     }
 
