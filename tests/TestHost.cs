@@ -52,9 +52,7 @@ namespace Prinerio.Storefront.Connector.AX2012CU12.Tests
 
         public void Edit(Action<ChannelRow> edit)
         {
-            var database = ChannelDatabase.Load(DatabasePath);
-            edit(database.Channel(ChannelId));
-            database.Save(DatabasePath);
+            ChannelDatabase.Update(DatabasePath, database => edit(database.Channel(ChannelId)));
         }
 
         public void Dispose()

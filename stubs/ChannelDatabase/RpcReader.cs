@@ -34,7 +34,7 @@ namespace ChannelDatabaseServer
                 var name = Text(Byte());
                 _position++;
                 var type = TypeInfo();
-                parameters.Add(name, type == 0xF3 ? Table() : Value(type));
+                parameters.Add(name, type == TdsListener.TableValue ? Table() : Value(type));
             }
 
             return parameters;
@@ -71,11 +71,11 @@ namespace ChannelDatabaseServer
         private byte TypeInfo()
         {
             var type = Byte();
-            if (type == 0x26)
+            if (type == TdsListener.IntN)
                 _position++;
-            else if (type == 0xE7)
+            else if (type == TdsListener.NVarChar)
                 _position += 7;
-            else if (type != 0xF3)
+            else if (type != TdsListener.TableValue)
                 throw new NotSupportedException($"Parameter type 0x{type:X2} is not served.");
 
             return type;
@@ -83,7 +83,7 @@ namespace ChannelDatabaseServer
 
         private object Value(byte type)
         {
-            if (type == 0x26)
+            if (type == TdsListener.IntN)
             {
                 var length = Byte();
                 var value = length == 8 ? BitConverter.ToInt64(_message, _position) : (long?)null;

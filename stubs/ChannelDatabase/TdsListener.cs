@@ -18,9 +18,9 @@ namespace ChannelDatabaseServer
         private const byte LoginPacket = 0x10;
         private const byte RpcPacket = 0x03;
         private const byte TabularResultPacket = 0x04;
-        private const byte IntN = 0x26;
-        private const byte NVarChar = 0xE7;
-        private const byte TableValue = 0xF3;
+        internal const byte IntN = 0x26;
+        internal const byte NVarChar = 0xE7;
+        internal const byte TableValue = 0xF3;
         private static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
 
         private readonly TcpListener _listener;
@@ -231,10 +231,9 @@ namespace ChannelDatabaseServer
         /// </summary>
         private static byte[] DeleteListings(string database, long channelId, long catalogId, List<object[]> ids)
         {
-            var channelDatabase = ChannelDatabase.Load(database);
-            var removed = channelDatabase.Channel(channelId).Listings.RemoveAll(l =>
-                l.CatalogId == catalogId && ids.Any(id => (long)id[0] == l.ProductId && (string)id[1] == l.LanguageId));
-            channelDatabase.Save(database);
+            var removed = 0;
+            ChannelDatabase.Update(database, channelDatabase => removed = channelDatabase.Channel(channelId).Listings.RemoveAll(l =>
+                l.CatalogId == catalogId && ids.Any(id => (long)id[0] == l.ProductId && (string)id[1] == l.LanguageId)));
             return Write(w => ProcedureEnd(w, removed));
         }
 

@@ -1,4 +1,5 @@
 // Stand-in for the channel database: one JSON file, read whole and written whole.
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -31,9 +32,14 @@ namespace Microsoft.Dynamics.Commerce.Runtime.Data
             return JsonConvert.DeserializeObject<ChannelDatabase>(File.ReadAllText(path), Settings);
         }
 
-        public void Save(string path)
+        /// <summary>
+        /// Loads the file, applies the update and saves the file.
+        /// </summary>
+        public static void Update(string path, Action<ChannelDatabase> update)
         {
-            File.WriteAllText(path, JsonConvert.SerializeObject(this, Settings));
+            var database = Load(path);
+            update(database);
+            File.WriteAllText(path, JsonConvert.SerializeObject(database, Settings));
         }
     }
 

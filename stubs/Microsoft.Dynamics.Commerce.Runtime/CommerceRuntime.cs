@@ -51,9 +51,7 @@ namespace Microsoft.Dynamics.Commerce.Runtime
 
         internal void Write(Action<ChannelDatabase> write)
         {
-            var database = ChannelDatabase.Load(Configuration.DatabasePath);
-            write(database);
-            database.Save(Configuration.DatabasePath);
+            ChannelDatabase.Update(Configuration.DatabasePath, write);
         }
     }
 }

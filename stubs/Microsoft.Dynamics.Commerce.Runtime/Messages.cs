@@ -1,6 +1,4 @@
 // Stand-in for the Commerce Runtime's changed-products read session.
-using System;
-
 namespace Microsoft.Dynamics.Commerce.Runtime.Messages
 {
     public class ReadChangedProductsSession
