@@ -72,6 +72,19 @@ namespace Prinerio.Storefront.Connector.AX2012CU12.Tests
         }
 
         [Fact]
+        public void CatalogStagingGivesAnImageWithoutLocationsAnEmptyMediaDocument()
+        {
+            using var host = new TestHost();
+            host.Edit(channel => channel.Products.Single(x => x.Product.RecordId == 5637146003).Product.Image = new RichMediaLocations());
+
+            host.Run<CatalogStagingStep>();
+
+            var media = host.Staged.Documents.Where(x => x.Key == "m_5637146003").ToArray();
+            Assert.NotEmpty(media);
+            Assert.All(media, x => Assert.Empty(JObject.Parse(x.Content)["Media"]));
+        }
+
+        [Fact]
         public void ListingStatusesAreWrittenToTheChannel()
         {
             using var host = new TestHost();

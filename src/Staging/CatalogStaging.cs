@@ -216,7 +216,7 @@ namespace Prinerio.Storefront.Connector.AX2012CU12.Staging
         private StagingDocument CreateMediaStagingDocument(
             long recordId, IEnumerable<Dam.RichMediaLocationsRichMediaLocation> locations, StagingType stagingType, ImportContext context)
         {
-            var locationsArray = locations.ToArray();
+            var locationsArray = locations.OrEmpty().ToArray();
             // The key is "m_" plus the record id, so a product and a variant with the same numeric
             // id would produce the same key.
             var mediaDtos = locationsArray.OrEmpty()
