@@ -219,7 +219,7 @@ namespace Prinerio.Storefront.Connector.AX2012CU12.Staging
             var locationsArray = locations.OrEmpty().ToArray();
             // The key is "m_" plus the record id, so a product and a variant with the same numeric
             // id would produce the same key.
-            var mediaDtos = locationsArray.OrEmpty()
+            var mediaDtos = locationsArray
                 .Distinct(x => x.Url, StringComparer.OrdinalIgnoreCase)
                 .Select(CreateMediaDto)
                 .ToArray();
