@@ -40,13 +40,12 @@ namespace Prinerio.Storefront.Connector.AX2012CU12
 
 		public override int GetHashCode()
 		{
-			var listIdHash = ListId == null ? 0 : ListId.GetHashCode();
 			// XOR of the four hashes; null strings contribute 0, so equal instances always share a
 			// hash.
 			return ProductId.GetHashCode() ^
 					(LanguageId == null ? 0 : LanguageId.GetHashCode()) ^
 					CatalogId.GetHashCode() ^
-					listIdHash;
+					(ListId == null ? 0 : ListId.GetHashCode());
 		}
 	}
 }

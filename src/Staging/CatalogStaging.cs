@@ -163,13 +163,11 @@ namespace Prinerio.Storefront.Connector.AX2012CU12.Staging
 
                 // The "pd_" prefix keeps deletion document keys apart from product ("p_"), kit
                 // ("pk_") and media ("m_") keys that share the same record id.
-                var stagingDocument = new StagingDocument($"pd_{productDeletionDto.RecordId}",
+                yield return new StagingDocument($"pd_{productDeletionDto.RecordId}",
                     _serializer.Serialize(productDeletionDto),
                     StagingType.ProductDeletion,
                     context.StoreId,
                     context.Group, context.CurrentSet);
-
-                yield return stagingDocument;
             }
         }
 
@@ -282,12 +280,11 @@ namespace Prinerio.Storefront.Connector.AX2012CU12.Staging
         private static ProductKitDto CreateProductKitDto(ProductWrapper productWrapper)
         {
             var product = productWrapper.Product;
-            var productName = product.ProductName;
 
             return new ProductKitDto
             {
                 RecordId = product.RecordId.ToString(),
-                ProductKitName = productName,
+                ProductKitName = product.ProductName,
                 CategoryId = GetValidCategoryId(product).ToString(),
                 Categories = product.CategoryIds.Select(x => x.ToString()).ToList(),
                 ProductKitGroups = GetKitLines(product),
@@ -301,7 +298,6 @@ namespace Prinerio.Storefront.Connector.AX2012CU12.Staging
         private ProductDto CreateProductDto(ProductWrapper productWrapper)
         {
             var product = productWrapper.Product;
-            var productName = product.ProductName;
             var listingsPerLanguage = new Dictionary<string, string>();
             // For each language, the listing holds one publishing status per variant and then one
             // for the product itself. The whole list is serialized into one string keyed by
@@ -319,7 +315,7 @@ namespace Prinerio.Storefront.Connector.AX2012CU12.Staging
             return new ProductDto
             {
                 RecordId = product.RecordId.ToString(),
-                ProductName = productName,
+                ProductName = product.ProductName,
                 CategoryId = GetValidCategoryId(product).ToString(),
                 Categories = product.CategoryIds.Select(x => x.ToString()).ToList(),
                 Variations = GetVariants(productWrapper.Product).Select(CreateVariationDto).ToArray(),
@@ -369,12 +365,8 @@ namespace Prinerio.Storefront.Connector.AX2012CU12.Staging
         private List<Dam.ListingPublishStatus> CreateVariantListings(string language, ProductWrapper productWrapper)
         {
             return GetVariants(productWrapper.Product)
-                .Select(x =>
-                {
-                    var recordId = x.DistinctProductVariantId;
-                    return _customPublisher.CreatePublishingStatus(productWrapper.ChannelId,
-                        productWrapper.CatalogId, recordId, language, Dam.PublishingAction.Publish);
-                })
+                .Select(x => _customPublisher.CreatePublishingStatus(productWrapper.ChannelId,
+                    productWrapper.CatalogId, x.DistinctProductVariantId, language, Dam.PublishingAction.Publish))
                 .ToList();
         }
 
@@ -419,12 +411,11 @@ namespace Prinerio.Storefront.Connector.AX2012CU12.Staging
             {
                 // Group names are the zero-based position of each kit line, so the first line is
                 // "0", the second "1", and so on.
-                var productKitGrp = new ProductKitGroup
+                productKitGroups.Add(new ProductKitGroup
                 {
                     GroupName = groupIndex.ToString(),
                     RecordIds = productKitGroup.SubstituteProductIds.Select(x => x.ToString()).ToList()
-                };
-                productKitGroups.Add(productKitGrp);
+                });
                 groupIndex++;
             }
 

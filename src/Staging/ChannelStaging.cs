@@ -93,7 +93,7 @@ namespace Prinerio.Storefront.Connector.AX2012CU12.Staging
             {
                 // GetCategories is lazy, so it is materialized here: a failed read is caught below
                 // before anything is staged.
-                categoriesWrappers = mainProfilingItem.Monitor(() => { return _customPublisher.GetCategories(context.StoreId).ToArray(); });
+                categoriesWrappers = mainProfilingItem.Monitor(() => _customPublisher.GetCategories(context.StoreId).ToArray());
             }
             catch (Exception ex)
             {
@@ -262,14 +262,12 @@ namespace Prinerio.Storefront.Connector.AX2012CU12.Staging
             var lv = new LocalizedValue();
             lv.Add(ParsePropertyValue(property.CategoryAttributeValue), _defaultLanguage);
 
-            var dto = new PropertyDto
+            return new PropertyDto
             {
                 KeyName = property.KeyName,
                 Value = lv,
                 PropertyType = ParsePropertyType(property)
             };
-
-            return dto;
         }
 
         /// <summary>

@@ -296,7 +296,7 @@ namespace Prinerio.Storefront.Connector.AX2012CU12.Staging
 
                     var exist = new ProductExistenceCriteria()
                     {
-                        ChannelId = long.Parse(storeId),
+                        ChannelId = channelId,
                         CatalogId = pair.Key,
                         Ids = ConvertToProductExistenceId(idsBatch)
                     };

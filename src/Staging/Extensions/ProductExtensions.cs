@@ -17,9 +17,8 @@ namespace Prinerio.Storefront.Connector.AX2012CU12.Staging.Extensions
             if (compInfo?.KitDefinition?.KitVariantToComponentMap == null || !compInfo.KitDefinition.KitVariantToComponentMap.Any())
                 return new Dictionary<long, IEnumerable<long>>();
 
-            var variantMap = compInfo.KitDefinition.KitVariantToComponentMap
+            return compInfo.KitDefinition.KitVariantToComponentMap
                 .ToDictionary(k => k.KitVariantId, v => v.KitComponentKeyList.Select(x => x.DistinctProductId));
-            return variantMap;
         }
     }
 }
