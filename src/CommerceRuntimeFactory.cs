@@ -31,21 +31,21 @@ namespace Prinerio.Storefront.Connector.AX2012CU12
 
 			// A section of any other type is treated the same as a missing one, because the cast
 			// yields null rather than throwing.
-			var commerceRuntimeConfiguration = configuration.GetSection(CommerceRuntimeSectionName) as CommerceRuntimeSection;
-			if (commerceRuntimeConfiguration == null)
+			var commerceRuntimeSection = configuration.GetSection(CommerceRuntimeSectionName) as CommerceRuntimeSection;
+			if (commerceRuntimeSection == null)
 			{
 				throw new ArgumentException("Missing commerce runtime configuration section", nameof(configuration));
 			}
 
-			var commerceRuntimeConnectionstringConfiguration = configuration.ConnectionStrings.ConnectionStrings[CommerceRuntimeConnectionStringName];
-			if (commerceRuntimeConnectionstringConfiguration == null)
+			var commerceRuntimeConnectionStringSettings = configuration.ConnectionStrings.ConnectionStrings[CommerceRuntimeConnectionStringName];
+			if (commerceRuntimeConnectionStringSettings == null)
 			{
 				throw new ArgumentException("Missing connection string named CommerceRuntimeConnectionString", nameof(configuration));
 			}
 
 			this._commerceRuntimeConfiguration = new CommerceRuntimeConfiguration(
-				commerceRuntimeConfiguration,
-				commerceRuntimeConnectionstringConfiguration.ConnectionString);
+				commerceRuntimeSection,
+				commerceRuntimeConnectionStringSettings.ConnectionString);
 		}
 
 		public CommerceRuntime GetRuntime(long channelId)

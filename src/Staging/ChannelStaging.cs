@@ -21,7 +21,7 @@ namespace Prinerio.Storefront.Connector.AX2012CU12.Staging
         private readonly IDatabaseStagingSettings _databaseStagingSettings;
         private readonly ICustomPublisher _customPublisher;
         private readonly IReadOnlyCollection<IStagingStoreExtender> _stagingStoreExtenders;
-        private readonly IReadOnlyCollection<IStagingCategoryTreeExtender> _stagingCategoryNodeExtenders;
+        private readonly IReadOnlyCollection<IStagingCategoryTreeExtender> _stagingCategoryTreeExtenders;
         private readonly IReadOnlyCollection<IStagingChannelMediaExtender> _stagingChannelMediaExtenders;
         private readonly string _defaultLanguage;
         private IRuntimeProfilingItem _profilingItemMedia;
@@ -49,7 +49,7 @@ namespace Prinerio.Storefront.Connector.AX2012CU12.Staging
             _customPublisher = customPublisher ?? throw new ArgumentNullException("customPublisher");
             // The extender sequences are copied to arrays once so each Run enumerates a fixed set.
             _stagingStoreExtenders = stagingStoreExtenders?.ToArray() ?? throw new ArgumentNullException("stagingStoreExtenders");
-            _stagingCategoryNodeExtenders = stagingCategoryTreeExtenders?.ToArray() ?? throw new ArgumentNullException("stagingCategoryTreeExtenders");
+            _stagingCategoryTreeExtenders = stagingCategoryTreeExtenders?.ToArray() ?? throw new ArgumentNullException("stagingCategoryTreeExtenders");
             _stagingChannelMediaExtenders = stagingChannelMediaExtenders?.ToArray() ?? throw new ArgumentNullException("stagingChannelMediaExtenders");
             _defaultLanguage = languageInformation.DefaultLanguage;
         }
@@ -65,8 +65,8 @@ namespace Prinerio.Storefront.Connector.AX2012CU12.Staging
             IReadOnlyCollection<Category> categories,
             IDictionary<long, IEnumerable<AttributeCategory>> attributesByCategory)
         {
-            return _stagingCategoryNodeExtenders.Aggregate(categoryTreeDto,
-                (current, stagingCategoryNodeExtender) => stagingCategoryNodeExtender.Extend(current, categories, attributesByCategory));
+            return _stagingCategoryTreeExtenders.Aggregate(categoryTreeDto,
+                (current, stagingCategoryTreeExtender) => stagingCategoryTreeExtender.Extend(current, categories, attributesByCategory));
         }
 
         public IEntryMediaDto MediaExtender(IEntryMediaDto mediaDto,

@@ -368,12 +368,12 @@ namespace Prinerio.Storefront.Connector.AX2012CU12.Staging
 
         /// <summary>
         /// The match is on ProductId alone, so a product found in any language keeps all its
-        /// language rows. longSet is re-enumerated for each published id.
+        /// language rows. crtProductIds is re-enumerated for each published id.
         /// </summary>
         protected static IEnumerable<ListingIdentity> GetIdsToBeRemoved(IEnumerable<ProductExistenceId> crtIds, IEnumerable<ListingIdentity> publishedIds)
         {
-            var longSet = crtIds.Select(x => x.ProductId);
-            return publishedIds.Where(publishedId => !longSet.Contains(publishedId.ProductId));
+            var crtProductIds = crtIds.Select(x => x.ProductId);
+            return publishedIds.Where(publishedId => !crtProductIds.Contains(publishedId.ProductId));
         }
 
         /// <summary>
@@ -386,8 +386,8 @@ namespace Prinerio.Storefront.Connector.AX2012CU12.Staging
             if (!ids.Any())
                 return;
 
-            foreach (var grouppedIds in ids.GroupBy(x => x.CatalogId))
-                DeleteListingsByCompositeIds(storeId, grouppedIds.Key, grouppedIds);
+            foreach (var groupedIds in ids.GroupBy(x => x.CatalogId))
+                DeleteListingsByCompositeIds(storeId, groupedIds.Key, groupedIds);
         }
 
         protected virtual void DeleteListingsByCompositeIds(string storeId, long catalogId, IEnumerable<ListingIdentity> ids)

@@ -9,6 +9,6 @@ namespace Prinerio.Storefront.Connector.AX2012CU12.Staging.Extenders
     /// </summary>
     public interface IStagingCatalogMediaExtender
     {
-        IEntryMediaDto Extend(IEntryMediaDto productDto, IReadOnlyCollection<RichMediaLocationsRichMediaLocation> richMediaLocationsRichMediaLocation);
+        IEntryMediaDto Extend(IEntryMediaDto entryMediaDto, IReadOnlyCollection<RichMediaLocationsRichMediaLocation> richMediaLocationsRichMediaLocation);
     }
 }

@@ -10,6 +10,6 @@ namespace Prinerio.Storefront.Connector.AX2012CU12.Staging.Extenders
     /// </summary>
     public interface IStagingChannelMediaExtender
     {
-        IEntryMediaDto Extend(IEntryMediaDto productDto, IReadOnlyCollection<RichMediaLocationsRichMediaLocation> mediaLocations);
+        IEntryMediaDto Extend(IEntryMediaDto mediaDto, IReadOnlyCollection<RichMediaLocationsRichMediaLocation> mediaLocations);
     }
 }

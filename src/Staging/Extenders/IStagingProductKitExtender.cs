@@ -8,6 +8,6 @@ namespace Prinerio.Storefront.Connector.AX2012CU12.Staging.Extenders
     /// </summary>
     public interface IStagingProductKitExtender
     {
-        IProductKitDto Extend(IProductKitDto productDto, Product product);
+        IProductKitDto Extend(IProductKitDto productKitDto, Product product);
     }
 }
